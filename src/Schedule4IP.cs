@@ -1,5 +1,6 @@
 using CMSWinService.UDPTools;
 using GigaTech.CMS.Kernel.Common;
+using GigaTech.CMS.Kernel.ExtensionMethod;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -1602,7 +1603,7 @@ namespace CMSWinService
                             string vPwd = jsonContent["pwd"].ToString();
                             if (jsonContent["mode"].ToString().Equals("2"))
                             {
-                                vPwd = EncryptDecrypt.Encrypt(vPwd);
+                                vPwd = Common.desEncryptBase64(vPwd);
                             }
                             new Thread(delegate ()
                             {
@@ -2332,7 +2333,7 @@ namespace CMSWinService
                 int i = 0;
                 do
                 {
-                    string key = EncryptDecrypt.Decrypt(SqlTools.ExecuteScalar("SELECT Value FROM card_setting Where Name='CardKey'").ToString());
+                    string key = Common.desDecryptBase64(SqlTools.ExecuteScalar("SELECT Value FROM card_setting Where Name='CardKey'").ToString());
                     string binkey = "";
                     for (int j = 0; j <= 10; j += 2)
                     {

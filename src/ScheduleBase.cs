@@ -91,7 +91,7 @@ namespace CMSWinService {
       // This is checked only between sleeps.
       while (Service1.ServiceRunning) {
         DoSendCardKey();
-        GigaTech.CMS.Kernel.Common.ThreadSleep(TimeSpan.FromSeconds(chk ? 86400 : int.Parse(ti)));
+        Common.ThreadSleep(TimeSpan.FromSeconds(chk ? 86400 : int.Parse(ti)));
       }
     }
     public void GetCardLog(object p) {
@@ -101,7 +101,7 @@ namespace CMSWinService {
       var chk = CheckIsEveryDay(ti);
       while (Service1.ServiceRunning) {
         DoGetCardLog();
-        GigaTech.CMS.Kernel.Common.ThreadSleep(TimeSpan.FromSeconds(chk ? 86400 : int.Parse(ti)));
+        Common.ThreadSleep(TimeSpan.FromSeconds(chk ? 86400 : int.Parse(ti)));
       }
     }
     public void SendList(object p) {
@@ -112,7 +112,7 @@ namespace CMSWinService {
       var chk = CheckIsEveryDay(ti);
       while (Service1.ServiceRunning) {
         DoSendBlackList();
-        GigaTech.CMS.Kernel.Common.ThreadSleep(TimeSpan.FromSeconds(chk ? 86400 : int.Parse(ti)));
+        Common.ThreadSleep(TimeSpan.FromSeconds(chk ? 86400 : int.Parse(ti)));
       }
     }
 
@@ -129,11 +129,11 @@ namespace CMSWinService {
         if (nextSec < 0) {
           nextSec += 86400;
         }
-        GigaTech.CMS.Kernel.Common.ThreadSleep(TimeSpan.FromSeconds(nextSec));
+        Common.ThreadSleep(TimeSpan.FromSeconds(nextSec));
         return true;
       }
       // Otherwise the value is whole seconds; int.Parse throws on anything else.
-      GigaTech.CMS.Kernel.Common.ThreadSleep(TimeSpan.FromSeconds(int.Parse(timeString)));
+      Common.ThreadSleep(TimeSpan.FromSeconds(int.Parse(timeString)));
       return false;
     }
 
