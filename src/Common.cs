@@ -361,7 +361,7 @@ namespace CMSWinService
         public static void ConsoleLog(bool newLine,string msg)
         {
             msg = "[" + DateTime.Now.ToString("HH:mm:ss.ffff") + "]　" + msg;      
-            Console.Write(msg);
+            Console.Write(newLine ? msg + Environment.NewLine : msg);
         }
 
     }

@@ -326,6 +326,7 @@ namespace CMSWinService
                                 UnitText = UnitTextList,
                                 SuffixUnitText = SuffixUnitTextList
                             };
+                            deviceSystem2.Who = deviceSystem.Who;
                             sendContent = "{\"action\":\"setConfig\",\"data\":{\"configName\":\"System\",\"content\":" + new MyJavaScriptSerializer().Serialize(deviceSystem2) + "}}";
                         }
                         else
@@ -454,7 +455,7 @@ namespace CMSWinService
                     string port = "80";
                     try
                     {
-                        port = Service1.CMSWebLocation.Split(new[] { Convert.ToChar("//") })[1].Split(new[] { ':' })[1];
+                        port = Service1.CMSWebLocation.Split(new string[] { "//" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new[] { ':' })[1];
                     }
                     catch (Exception ex)
                     { }
@@ -493,7 +494,7 @@ namespace CMSWinService
                     string port = "80";
                     try
                     {
-                        port = Service1.CMSWebLocation.Split(new[] { Convert.ToChar("//") })[1].Split(new[] { ':' })[1];
+                        port = Service1.CMSWebLocation.Split(new string[] { "//" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new[] { ':' })[1];
                     }
                     catch (Exception ex)
                     { }
@@ -541,6 +542,14 @@ namespace CMSWinService
         public override void Start()
         {
             base.Start();
+            try
+            {
+                cloudMqtt = Connect2MQTT(Service1.MqttBroker);
+            }
+            catch (Exception ex)
+            {
+                Service1.ConsoleLog(true, "Connect2MQTT failed: " + ex.Message);
+            }
 
             Thread deviceOnlineCheckThread = new Thread(delegate ()
             {
@@ -2337,7 +2346,7 @@ namespace CMSWinService
                     string binkey = "";
                     for (int j = 0; j <= 10; j += 2)
                     {
-                        binkey += Convert.ToString(Convert.ToByte(key.Substring(j, 2), 16) ^ Convert.ToByte("YOUR_CARD_KEY_MASK_HEX".Substring(j, 2), 16), 16).PadLeft(2, '0').ToUpper();
+                        binkey += Convert.ToString(Convert.ToByte(key.Substring(j, 2), 16) ^ Convert.ToByte(Service1.CardKeyMask.Substring(j, 2), 16), 16).PadLeft(2, '0').ToUpper();
                     }
                     Common.BroadcastToDeviceByUDP("cardKey", "\"" + binkey + "\"", 2);
                     Break = true;
@@ -2891,6 +2900,7 @@ namespace CMSWinService
                 {
                     while (dr.Read())
                     {
+                        ProcessContactList(dr["Code"].ToString(), dr["SubCode"].ToString(), type);
                     }
                 }
             }

@@ -43,6 +43,7 @@ namespace CMSWinService.UDPTools
             // value throws FormatException before anything is sent.
             IPEndPoint point = new IPEndPoint(IPAddress.Parse(Ip), Port);
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            socket.EnableBroadcast = true;
             socket.SendTo(package, package.Length, SocketFlags.None, point);
             package = null;
             GC.Collect();
