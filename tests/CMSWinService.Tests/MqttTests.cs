@@ -175,6 +175,7 @@ namespace CMSWinService.Tests
 
             Send("ctrlDevice", ",\"userId\":\"" + HouseA + "\",\"parameter\":\"1@4660_11@1\"");
             Send("ctrlDevice4Color", ",\"userId\":\"" + HouseA + "\",\"parameter\":\"0@4660_11@16711680\"");
+            WaitFor(Start, "FBGW 160078563412FE820D02");
             WaitFor(Start, "FBGW 180078563412FE830F02");
             int from = Heard();
             Send("touchFBGW", ",\"userId\":\"" + HouseA + "\"");

@@ -16,6 +16,7 @@ namespace CMSWinService.Tests
         [Fact]
         public void StartRunsTheScheduleAndStopEndsIt()
         {
+            Sql("Insert Into system_setting (Name, Value) Values ('IOTID', 'IOT-42')");
             var service = new Service1();
             Call(service, "OnStart", new object[] { new string[0] });
             Assert.True(Service1.ServiceRunning);
@@ -23,6 +24,10 @@ namespace CMSWinService.Tests
             WaitFor(Start, "UDP", "\"downloadBlackList\"");
             WaitFor(Start, "UDP", "\"CMS-Time\"");
             WaitFor(Start, "UDP", "\"onlineCheck\"");
+            // Stopping aborts a request to the CMS web page that is under way, and it keeps its
+            // connection from the requests of the tests after this one.
+            WaitFor(Start, "UDP", "\"CMS-Address\"");
+            WaitFor(Start, "UDP", "\"IOT-Address\"");
 
             Call(service, "OnStop");
             Assert.False(Service1.ServiceRunning);
