@@ -2008,7 +2008,7 @@ namespace CMSWinService
 
         private void askDeviceSwitch(string snid, string ip, string hexDeviceId, string endPoint)
         {
-            string askDeviceStatus0 = "1500#SNID#FE850C02" + hexDeviceId + "000000000000" + endPoint + "000";
+            string askDeviceStatus0 = "1500#SNID#FE850C02" + hexDeviceId + "000000000000" + endPoint + "0000";
             sendCommand2FBGW(snid, ip, askDeviceStatus0);
         }
 
@@ -2288,6 +2288,7 @@ namespace CMSWinService
                     Common.SendToDeviceByTCP(dr["IP"].ToString(), "{\"action\":\"geteHomeSetting\"}", true, 53504);
                     Common.SendToDeviceByTCP(dr["IP"].ToString(), "{\"action\":\"getAllDeviceList\",\"data\":\"0\"}", true, 54528);
                     Common.SendToDeviceByTCP(dr["IP"].ToString(), "{\"action\":\"getFeibitInfo\",\"data\":\"0\"}", true, 54528);
+                    Service1.ProcessingScene.Remove(userId);
                 }
             }
         }

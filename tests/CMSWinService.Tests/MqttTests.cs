@@ -42,7 +42,6 @@ namespace CMSWinService.Tests
     public class MqttTests : CmsTest, IClassFixture<MqttFixture>
     {
         private const string HouseA = "02020200";
-        private const string HouseB = "03030300";
         private readonly MqttFixture app;
 
         public MqttTests(MqttFixture fixture)
@@ -158,20 +157,19 @@ namespace CMSWinService.Tests
         public void SceneDeviceAndSensorStatusReachTheApp()
         {
             Sql("Insert Into ehome_gateway (HouseID, GatewayType, IP, SNID) Values ('" + HouseA + "', 1, '" + Gateway + "', '12345678')");
-            Sql("Insert Into system_device_tree (MAC, IP, ID, Code) Values ('IN', '" + Device1 + "', '" + HouseA + "', '230'), ('IN2', '" + Device2 + "', '" + HouseB + "', '230')");
+            Sql("Insert Into system_device_tree (MAC, IP, ID, Code) Values ('IN', '" + Device1 + "', '" + HouseA + "', '230')");
             Sql("Insert Into ehome_scene (Ident, HouseID, Name, Sort) Values (8, '" + HouseA + "', 'Evening', 1)");
             Sql("Insert Into ehome_device (DeviceID, HouseID, DeviceType, Name, Online) Values ('4660_11', '" + HouseA + "', 1, 'Hall lamp', 1)");
             Sql("Insert Into ehome_device (DeviceID, HouseID, DeviceType, Name, CurrentStatus1, CurrentStatus2) Values ('4662_1', '" + HouseA + "', 4, 'Hall sensor', 25, 60)");
             Sql("Insert Into ehome_scene_device (SceneIdent, DeviceId, DeviceType, SettingStatus1, SettingStatus2, Online) Values (8, '4660_11', 1, 1, 0, 1)");
 
+            Send("getDeviceSceneData", ",\"userId\":\"" + HouseA + "\"");
             string scenes = (string)Ask("eHomeSceneData", ",\"userId\":\"" + HouseA + "\"")["note"];
             Assert.Contains("{\"devices\":[{\"deviceId\":\"4660_11\",\"deviceType\":\"1\",\"name\":\"Hall lamp\",\"status1\":\"1\",\"status2\":\"0\",\"online\":\"1\"}],\"Ident\":\"8\",\"name\":\"Evening\"}", scenes);
             Assert.Contains("\"name\":\"Hall sensor\",\"status1\":\"25\",\"status2\":\"60\"", scenes);
-
-            Send("getDeviceSceneData", ",\"userId\":\"" + HouseB + "\"");
-            WaitFor(Start, "TCP " + Device2 + ":53504 {\"action\":\"geteHomeSetting\"}");
-            WaitFor(Start, "TCP " + Device2 + ":54528 {\"action\":\"getAllDeviceList\",\"data\":\"0\"}");
-            WaitFor(Start, "TCP " + Device2 + ":54528 {\"action\":\"getFeibitInfo\",\"data\":\"0\"}");
+            WaitFor(Start, "TCP " + Device1 + ":53504 {\"action\":\"geteHomeSetting\"}");
+            WaitFor(Start, "TCP " + Device1 + ":54528 {\"action\":\"getAllDeviceList\",\"data\":\"0\"}");
+            WaitFor(Start, "TCP " + Device1 + ":54528 {\"action\":\"getFeibitInfo\",\"data\":\"0\"}");
 
             Send("ctrlDevice", ",\"userId\":\"" + HouseA + "\",\"parameter\":\"1@4660_11@1\"");
             Send("ctrlDevice4Color", ",\"userId\":\"" + HouseA + "\",\"parameter\":\"0@4660_11@16711680\"");
@@ -179,6 +177,7 @@ namespace CMSWinService.Tests
             WaitFor(Start, "FBGW 180078563412FE830F02");
             int from = Heard();
             Send("touchFBGW", ",\"userId\":\"" + HouseA + "\"");
+            WaitFor(Start, "FBGW 150078563412FE850C0234120000000000000B0000");
             WaitForStatus(from, HouseA, "updateDeviceStatus", "{\"deviceId\":\"4660_11\",\"status1\":\"1\"}");
             string red = System.Drawing.Color.FromArgb(254, 0, 0).ToArgb().ToString();
             WaitForStatus(from, HouseA, "updateDeviceStatus", "{\"deviceId\":\"4660_11\",\"status2\":\"" + red + "\"}");
