@@ -28,8 +28,14 @@ namespace CMSWinService
             tRequest.Credentials = CredentialCache.DefaultCredentials;
             tRequest.ContentLength = byteArray.Length;
             Stream dataStream = tRequest.GetRequestStream();
-            dataStream.Write(byteArray, 0, byteArray.Length);
-            dataStream.Close();
+            try
+            {
+                dataStream.Write(byteArray, 0, byteArray.Length);
+            }
+            finally
+            {
+                dataStream.Close();
+            }
             string responseContent = "";
             try
             {

@@ -134,15 +134,16 @@ namespace CMSWinService
 
             NetworkStream nwStream = tmpTcpClient.GetStream();
             nwStream.ReadTimeout = 2000;
+            System.IO.MemoryStream received = new System.IO.MemoryStream();
 
             if (nwStream.CanRead)
             {
                 do
                 {
                     k = nwStream.Read(bb, 0, tmpTcpClient.ReceiveBufferSize);
-                    data = Encoding.UTF8.GetString(bb, 0, k);
+                    received.Write(bb, 0, k);
                 } while (nwStream.DataAvailable);
-
+                data = Encoding.UTF8.GetString(received.ToArray());
             }
 
             bb = null;
@@ -286,7 +287,7 @@ namespace CMSWinService
                 {
                     cmsip = cmsip.Substring(0, cmsip.Length - 1);
                 }
-                cmsip += ")";
+                cmsip += flag ? ")" : "'')";
 
                 using (var mygroup = SqlTools.ExecuteReader("SELECT DISTINCT NetSeg From system_device_tree Where NetSeg not in " + cmsip + " And NetSeg<>''", false, ipParameters.ToArray()))
                     while (mygroup.Read())

@@ -39,10 +39,12 @@ namespace CMSWinService
             try
             {
 
-                ServiceController sc = new ServiceController("CMSWinService");
-                if (sc != null)
+                using (ServiceController sc = new ServiceController("CMSWinService"))
                 {
-                    sc.Start();
+                    if (sc != null)
+                    {
+                        sc.Start();
+                    }
                 }
             }
             catch (Exception) { }

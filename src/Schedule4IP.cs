@@ -744,6 +744,7 @@ namespace CMSWinService
 
                 Thread NewDeviceThread = new Thread(delegate ()
                 {
+                    int retryCount = 3;
                     while (Service1.ServiceRunning)
                     {
                         try
@@ -788,7 +789,6 @@ namespace CMSWinService
                             }
                             SqlTools.ExecuteScalar("Delete From system_device_online  where (TIMESTAMPDIFF(MINUTE,OnlineDateTime, now()) > 3)");
                             Common.BroadcastToDeviceByUDP("onlineCheck", "\"" + timeout.ToString() + "\"", 2);
-                            int retryCount = 3;
                             try
                             {
                                 Common.ThreadSleep(TimeSpan.FromMilliseconds(sleepTimeout));//不管連不連CMS也要判定
@@ -814,7 +814,7 @@ namespace CMSWinService
                                     retryCount = 0;
                                 }
 
-                                if (!status.SequenceEqual(oldStatus) && retryCount == 0)
+                                if (!status.SequenceEqual(oldStatus) && retryCount <= 0)
                                 {
                                     oldStatus = status.ToList();
                                     string send_message = Service1.getSetting("NewDeviceStatus", "");
@@ -1040,6 +1040,7 @@ namespace CMSWinService
                                                     Console.WriteLine(ex.Message);
                                                 }
                                             }).Start();
+                                            success = true;
                                         }
                                     }
                                 }
@@ -1058,6 +1059,16 @@ namespace CMSWinService
                             if (cloudCMSTcpClient != null)
                             {
                                 Common.SendMsg(JsonConvert.SerializeObject(sendData), cloudCMSTcpClient);
+                            }
+                            else
+                            {
+                                try
+                                {
+                                    MqttClient.Publish(source + "/command", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(sendData)), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, false);
+                                }
+                                catch (Exception exClient)
+                                {
+                                }
                             }
                         }
                         break;
@@ -1115,6 +1126,7 @@ namespace CMSWinService
                                                 }
                                             }).Start();
                                             Common.ThreadSleep(200);
+                                            success = true;
                                         }
                                     }
                                 }
@@ -1133,6 +1145,16 @@ namespace CMSWinService
                             if (cloudCMSTcpClient != null)
                             {
                                 Common.SendMsg(JsonConvert.SerializeObject(sendData), cloudCMSTcpClient);
+                            }
+                            else
+                            {
+                                try
+                                {
+                                    MqttClient.Publish(source + "/command", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(sendData)), MqttMsgBase.QOS_LEVEL_EXACTLY_ONCE, false);
+                                }
+                                catch (Exception exClient)
+                                {
+                                }
                             }
                         }
                         break;
@@ -1777,7 +1799,7 @@ namespace CMSWinService
                         FBGW_TcpClients.Add(Key, tcpClient_fb);
                         if (tcpClient_fb.Connected)
                         {
-                            while (Service1.ServiceRunning)
+                            while (Service1.ServiceRunning && tcpClient_fb.Connected)
                             {
                                 try
                                 {
@@ -1789,8 +1811,13 @@ namespace CMSWinService
                                     {
                                         do
                                         {
-                                            counter = stream.Read(readBytes, 0, tcpClient_fb.ReceiveBufferSize);
-                                        } while (stream.DataAvailable); //當還有資料存在就持續讀取
+                                            counter += stream.Read(readBytes, counter, tcpClient_fb.ReceiveBufferSize - counter);
+                                        } while (stream.DataAvailable && counter < readBytes.Length); //當還有資料存在就持續讀取
+                                    }
+                                    if (counter == 0)
+                                    {
+                                        tcpClient_fb.Close();
+                                        break;
                                     }
                                     string[] codes = BitConverter.ToString(readBytes, 0, counter).Split('-');
                                     for (int i = 0; i < codes.Length; i++)
@@ -1854,7 +1881,7 @@ namespace CMSWinService
             {
                 case "01": //Status0
                     {
-                        int onlineOffline = Int32.Parse(temp[11 + Int32.Parse(temp[10])]) == 0 ? 0 : 1;
+                        int onlineOffline = Convert.ToInt32(temp[11 + Convert.ToInt32(temp[10], 16)], 16) == 0 ? 0 : 1;
                         int deviceTypeLong = Convert.ToInt32(temp[8] + temp[7], 16);
                         Console.WriteLine("device==>0x" + temp[8] + temp[7] + "=" + deviceTypeLong);
                         try
@@ -1893,7 +1920,7 @@ namespace CMSWinService
                     {
                         try
                         {
-                            SqlTools.ExecuteNonQuery("Update ehome_device Set CurrentStatus1='" + Int32.Parse(temp[5]) + "' Where DeviceID='" + deviceId + "'");
+                            SqlTools.ExecuteNonQuery("Update ehome_device Set CurrentStatus1='" + Convert.ToInt32(temp[5], 16) + "' Where DeviceID='" + deviceId + "'");
                         }
                         catch (Exception ex)
                         {
@@ -1909,7 +1936,7 @@ namespace CMSWinService
                                 {
                                     command = "updateDeviceStatus",
                                     success = true,
-                                    note = "{\"deviceId\":\"" + deviceId + "\",\"status1\":\"" + Int32.Parse(temp[5]) + "\"}"
+                                    note = "{\"deviceId\":\"" + deviceId + "\",\"status1\":\"" + Convert.ToInt32(temp[5], 16) + "\"}"
                                 }
                             };
                             try

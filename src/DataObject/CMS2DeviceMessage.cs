@@ -29,10 +29,10 @@ namespace CMSWinService.DataObject
             }
             set
             {
-                // Rows are built only if iCanbusPort already equals 41729 when sValue is assigned,
-                // so set the port first. sValueList is never cleared, so each assignment appends
+                // Rows are built only if iCanbusPort already equals 41729 or 0xa110 when sValue is
+                // assigned, so set the port first. sValueList is never cleared, so each assignment appends
                 // more rows.
-                if (iCanbusPort == 41729)
+                if (iCanbusPort == 41729 || iCanbusPort == 0xa110)
                 {
                     // A '|' starts a new display row.
                     foreach (var _rowValue in value.Split('|'))
@@ -42,7 +42,7 @@ namespace CMSWinService.DataObject
                         int u9fff = Convert.ToInt32("9fff", 16);
                         for (int i = 0; i < _rowValue.Length; i++)
                         {
-                            string _item = _rowValue.Substring(i, 1);
+                            string _item = char.IsSurrogatePair(_rowValue, i) ? _rowValue.Substring(i++, 2) : _rowValue.Substring(i, 1);
                             int unicode = char.ConvertToUtf32(_item, 0);
                             // Characters outside U+4E00–U+9FFF are widened to full width, so every
                             // character encodes as two GB2312 bytes.
@@ -105,7 +105,7 @@ namespace CMSWinService.DataObject
             _packet.Add(Convert.ToString(iDestanceSubType, 16).PadLeft(2, '0'));
             switch (iCanbusPort)
             {
-                case 0xa101://41729
+                case 0xa301://41729
                 case 0xa110:
                     _packet.Add("01");//延長顯示裝置數
                     foreach (var _item in sValueList)
@@ -136,7 +136,7 @@ namespace CMSWinService.DataObject
                     break;
 
                 // These ports send only the four prefix bytes plus zero padding.
-                case 0xa100://41728
+                case 0xa300://41728
                     break;
 
                 case 0xa340://41792

@@ -42,9 +42,11 @@ namespace CMSWinService.UDPTools
             // IPAddress.Parse accepts only a literal address, with no DNS lookup. Any other Ip
             // value throws FormatException before anything is sent.
             IPEndPoint point = new IPEndPoint(IPAddress.Parse(Ip), Port);
-            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            socket.EnableBroadcast = true;
-            socket.SendTo(package, package.Length, SocketFlags.None, point);
+            using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                socket.EnableBroadcast = true;
+                socket.SendTo(package, package.Length, SocketFlags.None, point);
+            }
             package = null;
             GC.Collect();
         }
@@ -52,10 +54,12 @@ namespace CMSWinService.UDPTools
         public void Send(string data)
         {
             IPEndPoint point = new IPEndPoint(IPAddress.Parse(Ip), Port);
-            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            socket.EnableBroadcast = true;
-            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
-            socket.SendTo(Encoding.UTF8.GetBytes(data), point);
+            using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                socket.EnableBroadcast = true;
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
+                socket.SendTo(Encoding.UTF8.GetBytes(data), point);
+            }
         }
     }
 

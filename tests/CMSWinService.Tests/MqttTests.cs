@@ -2,6 +2,8 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using uPLibrary.Networking.M2Mqtt;
@@ -186,6 +188,45 @@ namespace CMSWinService.Tests
             from = Heard();
             Send("getSensorData", ",\"userId\":\"" + HouseA + "\"");
             WaitForStatus(from, HouseA, "sensorData", "25@60");
+        }
+
+        [Fact]
+        public void AGatewayThatClosedItsConnectionIsAskedAgainOnANewOne()
+        {
+            const string HouseB = "03030300", ClosingGateway = "127.0.0.21";
+            Sql("Insert Into ehome_gateway (HouseID, GatewayType, IP, SNID) Values ('" + HouseB + "', 1, '" + ClosingGateway + "', '12345678')");
+            Sql("Insert Into ehome_device (DeviceID, HouseID, DeviceType, Name) Values ('4660_11', '" + HouseB + "', 1, 'Blind')");
+            var gateway = new TcpListener(IPAddress.Parse(ClosingGateway), 8001);
+            gateway.Start();
+            try
+            {
+                int from = Heard();
+                Send("touchFBGW", ",\"userId\":\"" + HouseB + "\"");
+                using (var first = gateway.AcceptTcpClient())
+                {
+                    // The blind reports 100 (hex 64) as its status1, then the gateway closes its side.
+                    first.GetStream().Write(new byte[] { 0x07, 4, 0x34, 0x12, 0x0B, 0x64 }, 0, 6);
+                    first.Client.Shutdown(SocketShutdown.Send);
+                    WaitForStatus(from, HouseB, "updateDeviceStatus", "{\"deviceId\":\"4660_11\",\"status1\":\"100\"}");
+                    Assert.Equal("100", Scalar("Select CurrentStatus1 From ehome_device Where DeviceID='4660_11'"));
+                    Thread.Sleep(1500);
+
+                    Send("touchFBGW", ",\"userId\":\"" + HouseB + "\"");
+                    for (DateTime end = DateTime.Now.AddSeconds(10); !gateway.Pending() && DateTime.Now < end; Thread.Sleep(100)) { }
+                    Assert.True(gateway.Pending(), "The service did not connect to the gateway again");
+                    using (var second = gateway.AcceptTcpClient())
+                    {
+                        byte[] question = new byte[8];
+                        second.GetStream().ReadTimeout = 5000;
+                        Assert.Equal(8, second.GetStream().Read(question, 0, 8));
+                        Assert.Equal("08-00-78-56-34-12-FE-81", BitConverter.ToString(question));
+                    }
+                }
+            }
+            finally
+            {
+                gateway.Stop();
+            }
         }
 
         [Fact]

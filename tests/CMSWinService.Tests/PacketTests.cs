@@ -3,6 +3,8 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace CMSWinService.Tests
@@ -48,6 +50,32 @@ namespace CMSWinService.Tests
             var message = new CMS2DeviceMessage { iCanbusPort = 41729 };
             message.sValue = new string('中', 20) + "|" + "大門";
             Assert.Equal(3, message.iDataLength);
+
+            var display = new CMS2DeviceMessage { iCanbusPort = 0xa110 };
+            display.sValue = "大門";
+            Assert.Equal(1, display.iDataLength);
+        }
+
+        [Fact]
+        public void ADeviceReplyLongerThanOneReadComesWhole()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string reply = "{\"action\":\"getEnergy\",\"data\":\"" + new string('7', 20000) + "\"}";
+            using (var client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                using (var device = listener.AcceptTcpClient())
+                {
+                    byte[] bytes = Encoding.UTF8.GetBytes(reply);
+                    device.GetStream().Write(bytes, 0, bytes.Length);
+                    for (DateTime end = DateTime.Now.AddSeconds(5); client.Available < bytes.Length && DateTime.Now < end; Thread.Sleep(10)) { }
+                    // Each read now takes a part of the reply that is already there.
+                    client.ReceiveBufferSize = 4096;
+                    Assert.Equal(reply, Common.ReceiveMsg(client));
+                }
+            }
+            listener.Stop();
         }
     }
 }
