@@ -551,7 +551,7 @@ namespace CMSWinService
                 Service1.ConsoleLog(true, "Connect2MQTT failed: " + ex.Message);
             }
 
-            Thread deviceOnlineCheckThread = new Thread(delegate ()
+            Thread iotLocationThread = new Thread(delegate ()
             {
                 while (Service1.ServiceRunning)
                 {
@@ -563,9 +563,9 @@ namespace CMSWinService
                     Thread.Sleep(TimeSpan.FromMinutes(Double.Parse(Service1.CMSTimeThreadInterval)));
                 }
             });
-            deviceOnlineCheckThread.IsBackground = true;
-            deviceOnlineCheckThread.Start();
-            ThreadList.Add(deviceOnlineCheckThread);
+            iotLocationThread.IsBackground = true;
+            iotLocationThread.Start();
+            ThreadList.Add(iotLocationThread);
 
             if (Service1.IsCMSMode)
             {
@@ -1161,10 +1161,10 @@ namespace CMSWinService
 
                     case "execScene":
 
-                        string Status = jsonContent["userId"].ToString().PadRight(8, '0');
+                        string houseId = jsonContent["userId"].ToString().PadRight(8, '0');
                         string goalSettingIdent = jsonContent["parameter"].ToString();
                         bool sceneSuccess = false;
-                        using (var dr1 = SqlTools.ExecuteReader("Select IP,SNID From ehome_gateway Where HouseID=@HouseID And GatewayType=1 And IP<>'' And SNID<>''", false, new MySqlParameter[] { new MySqlParameter("@HouseID", Status) }))
+                        using (var dr1 = SqlTools.ExecuteReader("Select IP,SNID From ehome_gateway Where HouseID=@HouseID And GatewayType=1 And IP<>'' And SNID<>''", false, new MySqlParameter[] { new MySqlParameter("@HouseID", houseId) }))
                         {
                             if (dr1.Read())
                             {
@@ -1362,12 +1362,12 @@ namespace CMSWinService
                             {
                                 while (dr.Read())
                                 {
-                                    List<eHomeDevice> tmp1 = new List<eHomeDevice>();
+                                    List<eHomeDevice> sceneDevices = new List<eHomeDevice>();
                                     using (var dr2 = SqlTools.ExecuteReader("Select A.Name,B.* From ehome_device A,ehome_scene_device B Where A.DeviceId=B.DeviceId And B.SceneIdent=@SceneIdent Order By DeviceType ASC,Online Desc", false, new MySqlParameter[] { new MySqlParameter("@SceneIdent", dr["Ident"].ToString()) }))
                                     {
                                         while (dr2.Read())
                                         {
-                                            tmp1.Add(new eHomeDevice
+                                            sceneDevices.Add(new eHomeDevice
                                             {
                                                 deviceId = dr2["DeviceID"].ToString(),
                                                 deviceType = dr2["DeviceType"].ToString(),
@@ -1382,7 +1382,7 @@ namespace CMSWinService
                                     {
                                         Ident = dr["Ident"].ToString(),
                                         name = dr["Name"].ToString(),
-                                        devices = tmp1
+                                        devices = sceneDevices
                                     });
                                 }
                             }
@@ -1439,14 +1439,14 @@ namespace CMSWinService
                     case "AlarmData":
                         {
                             string userId = jsonContent["userId"].ToString().PadRight(8, '0');
-                            AlarmGridList eH = new AlarmGridList();
+                            AlarmGridList alarmList = new AlarmGridList();
                             using (var dr = SqlTools.ExecuteReader("Select * From system_device_alarm_log Where MAC IN (Select MAC From system_device_tree) And ID=@ID Order By AlarmDateTime Desc Limit 20", false, new MySqlParameter[] { new MySqlParameter("@ID", userId) }))
                             {
                                 while (dr.Read())
                                 {
                                     string deviceName = SqlTools.ExecuteScalar("Select NickName From system_device_tree Where MAC=@MAC", false, new MySqlParameter[] { new MySqlParameter("@MAC", dr["MAC"].ToString()) }).ToString();
                                     string alarmName = Service1.AlarmDesc[Int32.Parse(dr["AlarmNo"].ToString())];
-                                    eH.alarms.Add(new alarm
+                                    alarmList.alarms.Add(new alarm
                                     {
                                         alarmName = alarmName,
                                         alarmTime = DateTime.Parse(dr["AlarmDateTime"].ToString()).ToString("yyyy/MM/dd HH:mm:ss"),
@@ -1464,7 +1464,7 @@ namespace CMSWinService
                                 {
                                     command = command,
                                     success = true,
-                                    note = new JavaScriptSerializer().Serialize(eH)
+                                    note = new JavaScriptSerializer().Serialize(alarmList)
                                 }
                             };
                             if (cloudCMSTcpClient == null)
@@ -1866,8 +1866,8 @@ namespace CMSWinService
         private void ProcessFBGWMsg(string data)
         {
             Console.WriteLine("ProcessFBGWMsg=>" + data);
-            string[] temp = data.Split('-');
-            string deviceId = Convert.ToInt32(temp[3] + temp[2], 16) + "_" + Convert.ToInt32(temp[4], 16);
+            string[] codes = data.Split('-');
+            string deviceId = Convert.ToInt32(codes[3] + codes[2], 16) + "_" + Convert.ToInt32(codes[4], 16);
             string HouseID = "";
             try
             {
@@ -1876,14 +1876,14 @@ namespace CMSWinService
             catch (Exception ex)
             {
             }
-            string cmd = temp[0].ToString().ToUpper();
+            string cmd = codes[0].ToString().ToUpper();
             switch (cmd)
             {
                 case "01": //Status0
                     {
-                        int onlineOffline = Convert.ToInt32(temp[11 + Convert.ToInt32(temp[10], 16)], 16) == 0 ? 0 : 1;
-                        int deviceTypeLong = Convert.ToInt32(temp[8] + temp[7], 16);
-                        Console.WriteLine("device==>0x" + temp[8] + temp[7] + "=" + deviceTypeLong);
+                        int onlineOffline = Convert.ToInt32(codes[11 + Convert.ToInt32(codes[10], 16)], 16) == 0 ? 0 : 1;
+                        int deviceTypeLong = Convert.ToInt32(codes[8] + codes[7], 16);
+                        Console.WriteLine("device==>0x" + codes[8] + codes[7] + "=" + deviceTypeLong);
                         try
                         {
                             SqlTools.ExecuteNonQuery("Update ehome_device Set Online=" + onlineOffline + " Where DeviceID='" + deviceId + "'");
@@ -1920,7 +1920,7 @@ namespace CMSWinService
                     {
                         try
                         {
-                            SqlTools.ExecuteNonQuery("Update ehome_device Set CurrentStatus1='" + Convert.ToInt32(temp[5], 16) + "' Where DeviceID='" + deviceId + "'");
+                            SqlTools.ExecuteNonQuery("Update ehome_device Set CurrentStatus1='" + Convert.ToInt32(codes[5], 16) + "' Where DeviceID='" + deviceId + "'");
                         }
                         catch (Exception ex)
                         {
@@ -1936,7 +1936,7 @@ namespace CMSWinService
                                 {
                                     command = "updateDeviceStatus",
                                     success = true,
-                                    note = "{\"deviceId\":\"" + deviceId + "\",\"status1\":\"" + Convert.ToInt32(temp[5], 16) + "\"}"
+                                    note = "{\"deviceId\":\"" + deviceId + "\",\"status1\":\"" + Convert.ToInt32(codes[5], 16) + "\"}"
                                 }
                             };
                             try
@@ -1952,7 +1952,7 @@ namespace CMSWinService
 
                 case "09": //Color
                     {
-                        int temp_H = Convert.ToInt32(temp[5], 16);
+                        int temp_H = Convert.ToInt32(codes[5], 16);
                         if (ColorItem.ContainsKey(deviceId))
                         {
                             ColorItem[deviceId].H = temp_H;
@@ -1970,7 +1970,7 @@ namespace CMSWinService
 
                 case "0A": //Color
                     {
-                        int temp_S = Convert.ToInt32(temp[5], 16);
+                        int temp_S = Convert.ToInt32(codes[5], 16);
                         if (ColorItem.ContainsKey(deviceId))
                         {
                             ColorItem[deviceId].S = temp_S;
@@ -1988,7 +1988,7 @@ namespace CMSWinService
 
                 case "08": //Color
                     {
-                        int temp_L = Convert.ToInt32(temp[5], 16);
+                        int temp_L = Convert.ToInt32(codes[5], 16);
                         if (ColorItem.ContainsKey(deviceId))
                         {
                             ColorItem[deviceId].L = temp_L;
@@ -2005,9 +2005,9 @@ namespace CMSWinService
                     break;
                 case "70":
                     {
-                        double Temp = System.Convert.ToInt32(temp[12] + temp[11], 16) / 100.0;
+                        double Temp = System.Convert.ToInt32(codes[12] + codes[11], 16) / 100.0;
                         Console.WriteLine("溫度：" + Temp);
-                        int Humd = System.Convert.ToInt32(temp[17] + temp[16], 16);
+                        int Humd = System.Convert.ToInt32(codes[17] + codes[16], 16);
                         Console.WriteLine("濕度：" + Humd + " %");
                         TcpData sendData = new TcpData
                         {
