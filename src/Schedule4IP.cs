@@ -163,7 +163,7 @@ namespace CMSWinService
 
             public static implicit operator Color(ColorRGB rgb)
             {
-                return Color.FromArgb(255, (int)rgb.R, (int)rgb.G, (int)rgb.B);
+                return Color.FromArgb(255, rgb.R, rgb.G, rgb.B);
             }
 
             public static explicit operator ColorRGB(Color c)
@@ -365,7 +365,6 @@ namespace CMSWinService
             try
             {
                 Dictionary<string, string> mqLocDic = new Dictionary<string, string>();
-                Dictionary<string, string> m_dic = new Dictionary<string, string>();
 
                 #region 定位哪些位置有在推播訊息
                 using (var dr = SqlTools.ExecuteReader("Select B.MQIdent,B.ID From message_marquee A,message_marquee_receiver B Where A.Ident=B.MQIdent And BeginDateTime <= CURDATE() And EndDateTime >= CURDATE() Order By B.ID"))
@@ -432,7 +431,7 @@ namespace CMSWinService
         {
             try
             {
-                string targetID = item.Key.ToString().PadRight(8, '#');
+                string targetID = item.Key.PadRight(8, '#');
                 string content = sb.ToString();
                 var Command = new JObject { { "targetID", targetID }, { "content", content } };
                 Common.BroadcastToDeviceByUDP("scrollingMsg", JsonConvert.SerializeObject(Command), 2);
@@ -448,7 +447,7 @@ namespace CMSWinService
             {
                 for (int i = 0; i < Service1.CMS_IP.Count(); i++)
                 {
-                    string CMS_BroadcastIP = IPAddressExtensions.GetBroadcastAddress(IPAddress.Parse(Service1.CMS_IP[i]), IPAddress.Parse(Service1.SubnetMask[i].ToString())).ToString();
+                    string CMS_BroadcastIP = IPAddressExtensions.GetBroadcastAddress(IPAddress.Parse(Service1.CMS_IP[i]), IPAddress.Parse(Service1.SubnetMask[i])).ToString();
                     string cms_ip = Service1.CMS_IP[i];
                     string result = "";
                     string protocol = Service1.CMSWebLocation.Split(new string[] { "//" }, StringSplitOptions.RemoveEmptyEntries)[0];
@@ -485,7 +484,7 @@ namespace CMSWinService
                 Service1.ConsoleLog(true, "廣播 IOTLoction！");
                 for (int i = 0; i < Service1.CMS_IP.Count(); i++)
                 {
-                    string CMS_BroadcastIP = IPAddressExtensions.GetBroadcastAddress(IPAddress.Parse(Service1.CMS_IP[i]), IPAddress.Parse(Service1.SubnetMask[i].ToString())).ToString();
+                    string CMS_BroadcastIP = IPAddressExtensions.GetBroadcastAddress(IPAddress.Parse(Service1.CMS_IP[i]), IPAddress.Parse(Service1.SubnetMask[i])).ToString();
                     string cms_ip = Service1.CMS_IP[i];
                     string result = "";
                     string protocol = Service1.CMSWebLocation.Split(new string[] { "//" }, StringSplitOptions.RemoveEmptyEntries)[0];
@@ -859,9 +858,8 @@ namespace CMSWinService
         {
             try
             {
-                string response = Encoding.UTF8.GetString((Byte[])e.Data).TrimEnd('\0');
-                JavaScriptSerializer js;
-                js = new JavaScriptSerializer();
+                string response = Encoding.UTF8.GetString(e.Data).TrimEnd('\0');
+                JavaScriptSerializer js = new JavaScriptSerializer();
                 TCPMsg<object> tcpMsg = js.Deserialize<TCPMsg<object>>(response);
                 switch (tcpMsg.action)
                 {
@@ -1016,7 +1014,7 @@ namespace CMSWinService
                                             string device_and_point = myData[1];
                                             string deviceID = device_and_point.Split('_')[0];
                                             string endPoint = device_and_point.Split('_')[1];
-                                            string changeAll = myData[2].ToString();
+                                            string changeAll = myData[2];
                                             string hexString = Convert.ToInt32(deviceID).ToString("X").PadLeft(4, '0');
                                             string hexString2 = Convert.ToInt32(endPoint).ToString("X").PadLeft(2, '0');
                                             string deviceSwitchCommand = "1600" + revert_snid + "FE820D02" + hexString.Substring(2, 2) + hexString.Substring(0, 2) + "000000000000" + hexString2 + "00000" + changeAll;
@@ -1094,7 +1092,7 @@ namespace CMSWinService
                                             string device_and_point = myData[1];
                                             string deviceID = device_and_point.Split('_')[0];
                                             string endPoint = device_and_point.Split('_')[1];
-                                            string changeAll = myData[2].ToString();
+                                            string changeAll = myData[2];
                                             int r = 0;
                                             int g = 0;
                                             int b = 0;
@@ -1803,7 +1801,6 @@ namespace CMSWinService
                             {
                                 try
                                 {
-                                    string receiveString = string.Empty;
                                     Byte[] readBytes = new byte[tcpClient_fb.ReceiveBufferSize];
                                     int counter = 0;
                                     NetworkStream stream = tcpClient_fb.GetStream();
@@ -1823,7 +1820,7 @@ namespace CMSWinService
                                     for (int i = 0; i < codes.Length; i++)
                                     {
                                         i++; //skip header 0x68
-                                        int length = Convert.ToInt32(codes[i].ToString(), 16);
+                                        int length = Convert.ToInt32(codes[i], 16);
                                         string packetData = codes[i - 1] + "-" + codes[i];
                                         for (int j = 0; j < length; j++)
                                         {
@@ -1876,7 +1873,7 @@ namespace CMSWinService
             catch (Exception ex)
             {
             }
-            string cmd = codes[0].ToString().ToUpper();
+            string cmd = codes[0].ToUpper();
             switch (cmd)
             {
                 case "01": //Status0
@@ -2005,9 +2002,9 @@ namespace CMSWinService
                     break;
                 case "70":
                     {
-                        double Temp = System.Convert.ToInt32(codes[12] + codes[11], 16) / 100.0;
+                        double Temp = Convert.ToInt32(codes[12] + codes[11], 16) / 100.0;
                         Console.WriteLine("溫度：" + Temp);
-                        int Humd = System.Convert.ToInt32(codes[17] + codes[16], 16);
+                        int Humd = Convert.ToInt32(codes[17] + codes[16], 16);
                         Console.WriteLine("濕度：" + Humd + " %");
                         TcpData sendData = new TcpData
                         {
@@ -2503,7 +2500,7 @@ namespace CMSWinService
 
                         string checkBuildingIdent = dr["ID"].ToString();
 
-                        if ((int)Type == (int)EnumContactType.Admin)
+                        if (Type == EnumContactType.Admin)
                         {
                             upList.Clear();
                             using (var drUp = SqlTools.ExecuteReader("Select * From system_device_tree Where Code IN (" + AdminCode + ") And MAC<>@MAC Order By Code,SubCode,ID ", false, new MySqlParameter[] { new MySqlParameter("@MAC", dr["MAC"].ToString()) }))
@@ -2536,7 +2533,7 @@ namespace CMSWinService
                         }
                         if (prevBuildingIdent != dr["BuildingIdent"].ToString())
                         {
-                            if ((int)Type != (int)EnumContactType.Admin)
+                            if (Type != EnumContactType.Admin)
                             {
                                 upList.Clear();
                             }

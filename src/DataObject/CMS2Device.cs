@@ -138,8 +138,7 @@ namespace CMSWinService.DataObject
                     _packet.Add("43");
                     break;
             }
-            string _iSerialNo = Convert.ToString(iSerialNo, 16).PadLeft(8, '0');
-            _packet.Add(_iSerialNo);
+            _packet.Add(Convert.ToString(iSerialNo, 16).PadLeft(8, '0'));
 
             switch (eType)
             {
@@ -184,11 +183,9 @@ namespace CMSWinService.DataObject
             // Each field here is one byte. Values above 255 produce three or more hex digits and
             // shift every later field.
             _packet.Add(Convert.ToString(iSourceType, 16).PadLeft(2, '0'));
-            string _iDestanceType = Convert.ToString(iDestanceType, 16).PadLeft(2, '0');
-            _packet.Add(_iDestanceType);
+            _packet.Add(Convert.ToString(iDestanceType, 16).PadLeft(2, '0'));
             _packet.Add(Convert.ToString(iSourceSubID, 16).PadLeft(2, '0'));
             _packet.Add(Convert.ToString(iDestanceSubID, 16).PadLeft(2, '0'));
-            string _iDestanceSubType = Convert.ToString(iDestanceSubType, 16).PadLeft(2, '0');
             _packet.Add(Convert.ToString(iDataLength, 16).PadLeft(2, '0'));
             string _data = String.Join("", _packet).PadRight(54, '0');
             return GetBytes(_data);
