@@ -156,7 +156,7 @@ namespace CMSWinService.DataObject
             // MAC form, or the "*" wildcard: dashes are stripped, '*' becomes 0, and the value is
             // left-padded to 16 hex digits. For example, 00-11-22-33-44-55 becomes
             // 0000001122334455.
-            if ((int)eType == 0 || (sDestanceMACorID == "*"))
+            if (eType == Type.MAC || (sDestanceMACorID == "*"))
             {
                 _packet.Add(sDestanceMACorID.Replace("-", "").Replace("*", "0").PadLeft(16, '0'));
             }
